@@ -41,8 +41,7 @@ class Program
 
         // Crea un nuevo hilo para el servidor
         Thread serverThread = new Thread(ServerThread);
-        // This thread loops forever and is not a background thread, so it keeps the program alive
-        // after Main returns.
+        serverThread.IsBackground = true;
         serverThread.Start();
 
         // Define el nombre de la carpeta donde se guardarán las grabaciones
@@ -105,10 +104,11 @@ class Program
         try
         {
             process.Start();
-            // Standard output is read to the end before standard error, and both only return once
-            // ffmpeg exits, so this call blocks for the whole recording.
+            // Standard error is read in the background while standard output is read to the end, so
+            // neither pipe fills up; both only return once ffmpeg exits.
+            var errorTask = process.StandardError.ReadToEndAsync(); // Captura errores estándar
             string output = process.StandardOutput.ReadToEnd(); // Captura la salida estándar
-            string error = process.StandardError.ReadToEnd(); // Captura errores estándar
+            string error = errorTask.Result;
             process.WaitForExit();
 
             Console.WriteLine("Salida estándar de ffmpeg: " + output);
