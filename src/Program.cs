@@ -10,6 +10,7 @@ class Program
 {
     private static System.Diagnostics.Process process; // Variable para almacenar el proceso
     private static string outputFileName;
+    private static System.Threading.Timer timer; // Mantiene vivo el temporizador de parada hasta que se dispare
 
     [System.Runtime.InteropServices.DllImport("shell32.dll")]
     static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, [System.Runtime.InteropServices.Out] System.Text.StringBuilder pszPath);
@@ -90,6 +91,7 @@ class Program
         {
             FileName = "ffmpeg.exe",
             Arguments = $"-f gdigrab -framerate 30 -video_size 800x600 -offset_x {CoordenadaX} -offset_y {CoordenadaY} -i desktop -f dshow -i audio=\"{similarDevice.Replace("\"", "")}\" -c:v libx264 -preset ultrafast -crf 2 -pix_fmt yuv420p -c:a aac -b:a 192k \"{outputFileName}\"",
+            RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -114,7 +116,7 @@ class Program
             Console.WriteLine("Salida estándar de ffmpeg: " + output);
             Console.WriteLine("Errores estándar de ffmpeg: " + error);
 
-            Console.WriteLine("Grabación finalizada. El archivo se encuentra en: " + outputFileName);
+            Console.WriteLine(process.ExitCode == 0 ? "Grabación finalizada. El archivo se encuentra en: " + outputFileName : "Error en la grabación: ffmpeg terminó con el código " + process.ExitCode);
         }
         catch (Exception e)
         {
@@ -132,12 +134,12 @@ class Program
         var data = (Tuple<System.Diagnostics.Process, string>)state;
         try
         {
-            data.Item1.Kill(); // Termina el proceso de grabación
+            data.Item1.StandardInput.Write("q"); // Termina el proceso de grabación
             Console.WriteLine("Grabación detenida después de 10 segundos. El archivo se encuentra en: " + data.Item2);
         }
-        catch (Exception)
+        catch (Exception e)
         {
-            
+            Console.WriteLine("Error al detener la grabación: " + e.Message);
         }
     }
 
@@ -236,11 +238,11 @@ class Program
             if (File.Exists(filePath))
             {
                 // The control file is deleted first so the same file triggers the stop only once;
-                // creating it again schedules another kill.
+                // creating it again schedules another stop.
                 File.Delete(filePath);
 
                 // Crea un nuevo temporizador que se disparará después de 1 segundo
-                System.Threading.Timer timer = new System.Threading.Timer(StopRecording, new Tuple<System.Diagnostics.Process, string>(process, outputFileName), 1000, Timeout.Infinite);
+                timer = new System.Threading.Timer(StopRecording, new Tuple<System.Diagnostics.Process, string>(process, outputFileName), 1000, Timeout.Infinite);
             }
             // The control file is checked once a second, so a stop can take up to about two
             // seconds including the timer delay.

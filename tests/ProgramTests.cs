@@ -68,11 +68,12 @@ public class ProgramTests
         string file = Assert.Single(Directory.GetFiles(recordings, "ScreenRecording_*.avi"));
         Assert.Contains("Grabación finalizada. El archivo se encuentra en: " + file, output);
         Assert.Contains($"from '{Display}+100,50'", output);
-        var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=codec_type,width,height -of csv=p=0 \"{file}\"") { RedirectStandardOutput = true });
+        var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=codec_type,width,height:format=duration -of csv=p=0 \"{file}\"") { RedirectStandardOutput = true });
         string streams = probe.StandardOutput.ReadToEnd();
         probe.WaitForExit();
         Assert.Contains("video,800,600", streams);
         Assert.Contains("audio", streams);
+        Assert.DoesNotContain("N/A", streams); // ffmpeg closed the file, so it has a duration
     }
 
     [Fact]
@@ -107,5 +108,6 @@ public class ProgramTests
 
         Assert.Contains("Dispositivo más similar: No se encontró un dispositivo similar.", output);
         Assert.Contains("Could not find audio only device with name [No se encontró un dispositivo similar.]", output);
+        Assert.DoesNotContain("Grabación finalizada", output);
     }
 }
