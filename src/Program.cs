@@ -46,14 +46,14 @@ class Program
         serverThread.Start();
 
         // Define el nombre de la carpeta donde se guardarán las grabaciones
-        string navigateName = System.IO.Path.Combine(documents, "GrabacionesALLAVIA");
+        string recordingsFolder = System.IO.Path.Combine(documents, "GrabacionesALLAVIA");
 
         // Crea la carpeta si no existe
-        if (!System.IO.Directory.Exists(navigateName))
+        if (!System.IO.Directory.Exists(recordingsFolder))
         {
             try
             {
-                System.IO.Directory.CreateDirectory(navigateName);
+                System.IO.Directory.CreateDirectory(recordingsFolder);
                 Console.WriteLine("Carpeta creada correctamente.");
             }
             catch (Exception e)
@@ -69,7 +69,7 @@ class Program
 
         // The name has second precision, so two starts within the same second produce the same
         // path.
-        outputFileName = System.IO.Path.Combine(navigateName, $"ScreenRecording_{DateTime.Now.ToString("yyyyMMddHHmmss")}.avi");
+        outputFileName = System.IO.Path.Combine(recordingsFolder, $"ScreenRecording_{DateTime.Now.ToString("yyyyMMddHHmmss")}.avi");
 
         // Obtener el dispositivo de audio predeterminado usando NAudio
         string defaultAudioDevice = GetDefaultAudioDevice();
